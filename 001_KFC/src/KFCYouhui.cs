@@ -32,6 +32,12 @@ namespace KFC
             get { return new MyPipelineStep(this, Name); }
         }
 
+        public override ICrawlerRules CrawlerRules(Crawler c, IRobot robot, Uri uri)
+        {
+            c.MaximumCrawlDepth = 2;
+            return new MyCrawlerRules(c, robot, uri);
+        }
+
         void ISupemarketPlugin.Cancel()
         {
             base.Cancel();

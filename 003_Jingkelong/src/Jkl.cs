@@ -8,6 +8,7 @@ using Telrevo.SupemarketPaper.IPlugin;
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace Jingkelong
 {
@@ -119,6 +120,15 @@ namespace Jingkelong
                 return new MyPipelineStep(this, Name);
             }
         }
+        public override ICrawlerRules CrawlerRules(Crawler c, IRobot robot, Uri uri)
+        {
+            c.MaximumCrawlDepth = 3;
+            c.IncludeFilter = new IFilter[] { new RegexFilter(new Regex(@"\.jpg$", RegexOptions.IgnoreCase)) };
+            c.PipelineException += Crawler_PipelineException;
+            c.DownloadException += Crawler_Downloaderror;
+            return new MyCrawlerRules(c, robot, uri, this);
+        }
+
         public Jkl()
             : base()
         {

@@ -40,6 +40,15 @@ namespace Mcdonalds
             get { return new MyPipelineStep(this, Name); }
         }
 
+        public override ICrawlerRules CrawlerRules(Crawler c, IRobot robot, Uri uri)
+        {
+            c.MaximumCrawlDepth = 2;
+            c.IncludeFilter = new IFilter[] { new RegexFilter(new Regex(@"\.jpg$", RegexOptions.IgnoreCase)) };
+            c.PipelineException += OnPipelineException;
+            c.DownloadException += OnDownloadException;
+            return new MyCrawlerRules(c, robot, uri, this);
+        }
+
         void ISupemarketPlugin.Cancel()
         {
             base.Cancel();
