@@ -20,7 +20,7 @@ namespace Tests
     /// <summary>Each plug-in downloads from the site stand-in through Run(), as the program runs it.</summary>
     public class PluginTests : IDisposable
     {
-        static readonly SiteServer Sites = new SiteServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "www"), 0);
+        internal static readonly SiteServer Sites = new SiteServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "www"), 0);
 
         public PluginTests()
         {

@@ -52,7 +52,14 @@ namespace Telrevo.SupemarketPaper
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls;
                 System.Net.ServicePointManager.CheckCertificateRevocationList = true;
                 //改变域名索引机制 http://msdn.microsoft.com/zh-cn/library/system.net.servicepointmanager.dnsroundrobin(v=VS.90).aspx
-                System.Net.ServicePointManager.EnableDnsRoundRobin = true;
+                try
+                {
+                    System.Net.ServicePointManager.EnableDnsRoundRobin = true;
+                }
+                catch (NotImplementedException)
+                {
+                    //Mono 没有实现这个设置
+                }
                 #endregion
                 NCrawler.NCrawlerModule.Setup();
 
