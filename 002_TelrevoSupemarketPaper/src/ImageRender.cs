@@ -62,6 +62,20 @@ namespace Telrevo.SupemarketPaper
                 }
             }
             LoadTree();
+            Task.Factory.StartNew(CheckUpdate, null);
+        }
+
+        /// <summary>
+        /// 后台检查更新，新版本下载到temp目录，下次启动时安装
+        /// </summary>
+        private void CheckUpdate()
+        {
+            var updateCrawler = new UpdateCrawler();
+            updateCrawler.Run();
+            if (updateCrawler.HasNew)
+            {
+                BeginInvoke(new Action(() => _status.Text = "已下载更新，下次启动时安装"));
+            }
         }
 
         /// <summary>
