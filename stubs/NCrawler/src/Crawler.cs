@@ -223,15 +223,12 @@ namespace NCrawler
         {
             get
             {
-                lock (m_Items)
+                PropertyBagItem item;
+                if (!m_Items.TryGetValue(key, out item))
                 {
-                    PropertyBagItem item;
-                    if (!m_Items.TryGetValue(key, out item))
-                    {
-                        m_Items[key] = item = new PropertyBagItem();
-                    }
-                    return item;
+                    m_Items[key] = item = new PropertyBagItem();
                 }
+                return item;
             }
         }
     }
