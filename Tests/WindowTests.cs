@@ -45,5 +45,44 @@ namespace Tests
             }
             Directory.Delete(images, true);
         }
+
+        /// <summary>Main runs the window; an exception thrown while it paints is shown in a message box.</summary>
+        [Fact]
+        public void Program_ShowsAnExceptionOfTheWindowsThread()
+        {
+            var thrown = false;
+            var shown = 0;
+            var timer = new Timer { Interval = 500, Enabled = true };
+            timer.Tick += (s, e) =>
+            {
+                var window = Application.OpenForms.OfType<ImageRender>().Single();
+                if (!thrown)
+                {
+                    window.Paint += (sender, args) =>
+                    {
+                        if (!thrown)
+                        {
+                            thrown = true;
+                            throw new InvalidOperationException("图片出错");
+                        }
+                    };
+                    window.Invalidate();
+                    return;
+                }
+                var boxes = Application.OpenForms.Cast<Form>().Where(f => f != window).ToList();
+                if (boxes.Count > 0)
+                {
+                    shown = boxes.Count;
+                    boxes.ForEach(f => f.Close());
+                    return;
+                }
+                timer.Dispose();
+                window.Close();
+            };
+
+            typeof(ImageRender).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "test" } });
+
+            Assert.Equal(1, shown);
+        }
     }
 }

@@ -80,10 +80,11 @@ namespace Telrevo.SupemarketPaper
             {
                 var info = string.Format("异常类型：{0}\r\n异常消息：{1}\r\n异常信息：{2}\r\n",
                     ex.GetType().Name, ex.Message, ex.StackTrace);
+                MessageBox.Show(info);
             }
             else
             {
-                string.Format("应用程序线程错误:{0}", e);
+                MessageBox.Show(string.Format("应用程序线程错误:{0}", e));
             }
         }
 
@@ -91,11 +92,11 @@ namespace Telrevo.SupemarketPaper
         {
             if (e.ExceptionObject is Exception)
             {
-                string.Format("Application UnhandledException:{0};\n\r" + "堆栈信息:{1}", ((Exception)(e.ExceptionObject)).Message, ((Exception)(e.ExceptionObject)).StackTrace);
+                MessageBox.Show(string.Format("Application UnhandledException:{0};\n\r" + "堆栈信息:{1}", ((Exception)(e.ExceptionObject)).Message, ((Exception)(e.ExceptionObject)).StackTrace));
             }
             else
             {
-                string.Format("Application UnhandledError:{0}", e);
+                MessageBox.Show(string.Format("Application UnhandledError:{0}", e));
             }
         }
 

@@ -36,7 +36,7 @@ namespace Jingkelong
                     HtmlDocument imgDoc = propertyBag["HtmlDoc"].Value as HtmlDocument;
                     var nodes = imgDoc.DocumentNode.SelectNodes("//a[text()='特惠商品']");
 
-                    foreach (HtmlNode node in nodes)
+                    foreach (HtmlNode node in nodes ?? Enumerable.Empty<HtmlNode>())
                     {
                         var urlRoot = propertyBag.ResponseUri.GetLeftPart(UriPartial.Path);
                         // Offer links may be relative, so they are resolved against the page URL

@@ -155,10 +155,9 @@ namespace ThirdParty.Plugins
                     if (index >100)
                     {
                         var indexend = cont.IndexOf("<div class=\"digg_act\">顶一下</div>",index);
-                        // When the closing digg block is missing, IndexOf returns -1 and a fixed
-                        // 300 characters are read instead. That throws if fewer than 300 remain
-                        // after the marker.
-                        cont = cont.Substring(index, indexend > 0 ? indexend - index : 300);
+                        // When the closing digg block is missing, IndexOf returns -1 and up to
+                        // 300 characters after the marker are read instead.
+                        cont = cont.Substring(index, indexend > 0 ? indexend - index : Math.Min(300, cont.Length - index));
                         var htmlD = new HtmlDocument();
                         htmlD.LoadHtml(cont);
                         var imgs = htmlD.DocumentNode.SelectNodes("//img");
