@@ -58,23 +58,23 @@ namespace ThirdParty.Plugins
 
         internal class MyPipelineStep : IPipelineStep
         {
-            private readonly Shhbm Cplotus;
+            private readonly Shhbm shhbm;
 
             #region IPipelineStep 成员
 
             public string Source { get; set; }
 
-            public MyPipelineStep(Shhbm cplotus, string pSource)
+            public MyPipelineStep(Shhbm market, string source)
             {
-                Source = pSource;
-                Cplotus = cplotus;
+                Source = source;
+                shhbm = market;
             }
 
             public void Process(Crawler crawler, PropertyBag propertyBag)
             {
                 // Only the configured index page is parsed for item boxes. Its links are added at
                 // depth 1.
-                if (propertyBag.Referrer.Depth == 0 && propertyBag.ResponseUri.AbsoluteUri == Cplotus.Url)
+                if (propertyBag.Referrer.Depth == 0 && propertyBag.ResponseUri.AbsoluteUri == shhbm.Url)
                 {
                     var htmlDoc = propertyBag["HtmlDoc"].Value as HtmlDocument;
                     var nodes = htmlDoc.DocumentNode.SelectNodes("//div[@class='itembox']");
@@ -111,7 +111,7 @@ namespace ThirdParty.Plugins
                         return;
                     }
                     DownFile(propertyBag, savepath);
-                    Cplotus.ImageCount++;
+                    shhbm.ImageCount++;
                 }
             }
 
@@ -173,15 +173,15 @@ namespace ThirdParty.Plugins
                 {
                     // GetLeftPart(Path) drops the query and fragment, so relative image paths
                     // resolve against the article page itself.
-                    var bashUrl = propertyBag.ResponseUri.GetLeftPart(UriPartial.Path);
-                    var url = UrlExtensions.NormalizeUrl(imgpath, bashUrl);
+                    var baseUrl = propertyBag.ResponseUri.GetLeftPart(UriPartial.Path);
+                    var url = UrlExtensions.NormalizeUrl(imgpath, baseUrl);
                     if (!StringExtensions.IsNullOrEmpty(url))
                     {
                         var marketModel = new MarketModel();
                         // The page title fills PeriodName, while the "活动商家" (store) text fills
                         // Name. The folder path is therefore store, then period.
-                        marketModel.PeriodName = GetName(propertyBag);
-                        marketModel.Name = GetPeriodName(htmlDoc);
+                        marketModel.PeriodName = GetPeriodName(propertyBag);
+                        marketModel.Name = GetName(htmlDoc);
                         marketModel.StartEndDate = GetStartEndDate(htmlDoc);
                         // Both parts come from page text, so the combined folder is checked to
                         // stay under PreSavePath before any download is queued.
@@ -208,8 +208,7 @@ namespace ThirdParty.Plugins
                 {
                     // This takes the text node after the bold label. Any missing node throws, and
                     // the result is then an empty string.
-                    string cont = htmlDoc.DocumentNode.SelectNodes("//p[b='活动时间：']")[0].ChildNodes[1].InnerText;
-                    return cont;
+                    return htmlDoc.DocumentNode.SelectNodes("//p[b='活动时间：']")[0].ChildNodes[1].InnerText;
                 }
                 catch (Exception e)
                 {
@@ -219,12 +218,11 @@ namespace ThirdParty.Plugins
                 return String.Empty;
             }
 
-            private static string GetPeriodName(HtmlDocument htmlDoc)
+            private static string GetName(HtmlDocument htmlDoc)
             {
                 try
                 {
-                    string cont = htmlDoc.DocumentNode.SelectNodes("//p[b='活动商家：']")[0].ChildNodes[1].InnerText;
-                    return cont;
+                    return htmlDoc.DocumentNode.SelectNodes("//p[b='活动商家：']")[0].ChildNodes[1].InnerText;
                 }
                 catch (Exception e)
                 {
@@ -234,7 +232,7 @@ namespace ThirdParty.Plugins
                 return String.Empty;
             }
 
-            private static string GetName(PropertyBag propertyBag)
+            private static string GetPeriodName(PropertyBag propertyBag)
             {
                 string cont = propertyBag.Title.Replace("-www.shhbm.com上海打折网", "");
                 try
@@ -257,10 +255,10 @@ namespace ThirdParty.Plugins
         internal class MyCrawlerRules : CrawlerRulesService
         {
             private Shhbm shhbm;
-            public MyCrawlerRules(Crawler crawler, IRobot robot, Uri baseUri, Shhbm cplotus)
+            public MyCrawlerRules(Crawler crawler, IRobot robot, Uri baseUri, Shhbm market)
                 : base(crawler, robot, baseUri)
             {
-                shhbm = cplotus;
+                shhbm = market;
             }
 
             public override bool IsAllowedUrl(Uri uri, CrawlStep referrer)
@@ -268,10 +266,10 @@ namespace ThirdParty.Plugins
 
                 if (referrer == null)
                     return true;
-                // aa is the referrer URL up to, but not including, its last '/'. It acts as the
-                // directory prefix that depth-1 links must share.
-                var aa = referrer.Uri.AbsoluteUri.Substring(0, referrer.Uri.AbsoluteUri.LastIndexOf('/'));
-                if (referrer.Depth == 1 && uri.AbsoluteUri.StartsWith(aa, StringComparison.CurrentCultureIgnoreCase))
+                // referrerFolder is the referrer URL up to, but not including, its last '/'. It acts
+                // as the directory prefix that depth-1 links must share.
+                var referrerFolder = referrer.Uri.AbsoluteUri.Substring(0, referrer.Uri.AbsoluteUri.LastIndexOf('/'));
+                if (referrer.Depth == 1 && uri.AbsoluteUri.StartsWith(referrerFolder, StringComparison.CurrentCultureIgnoreCase))
                 {
                     return true;
                 }
