@@ -12,7 +12,7 @@ using System.Text.RegularExpressions;
 
 namespace Jingkelong
 {
-    public class Jkl : Telrevo.SupemarketPaper.IPlugin.SupemarketBase, Telrevo.SupemarketPaper.IPlugin.ISupemarketPlugin
+    public class Jkl : SupemarketBase, ISupemarketPlugin
     {
 
         internal class MyPipelineStep : IPipelineStep
@@ -52,8 +52,8 @@ namespace Jingkelong
                 {
                     // Images go into a folder named after the chain under PreSavePath, the same
                     // folder IsAllowedUrl checks.
-                    var filename = Telrevo.SupemarketPaper.IPlugin.PathEx.Combine(PreSavePath, jkl.Name);
-                    DownFile(propertyBag, filename);
+                    var savePath = PathEx.Combine(PreSavePath, jkl.Name);
+                    DownFile(propertyBag, savePath);
                     // Counts only JPEG responses two levels below the seed page.
                     jkl.ImageCount++;
                 }
@@ -83,7 +83,7 @@ namespace Jingkelong
                     {
                         // The saved file name is the last path segment of the link, so a page
                         // whose image is already on disk is skipped.
-                        var filePath = Telrevo.SupemarketPaper.IPlugin.PathEx.Combine(PreSavePath, jkl.Name, Path.GetFileName(uri.AbsoluteUri));
+                        var filePath = PathEx.Combine(PreSavePath, jkl.Name, Path.GetFileName(uri.AbsoluteUri));
 
                         if (!File.Exists(filePath))
                         {
@@ -125,7 +125,7 @@ namespace Jingkelong
             c.MaximumCrawlDepth = 3;
             c.IncludeFilter = new IFilter[] { new RegexFilter(new Regex(@"\.jpg$", RegexOptions.IgnoreCase)) };
             c.PipelineException += Crawler_PipelineException;
-            c.DownloadException += Crawler_Downloaderror;
+            c.DownloadException += Crawler_DownloadException;
             return new MyCrawlerRules(c, robot, uri, this);
         }
 
@@ -139,7 +139,7 @@ namespace Jingkelong
             Console.WriteLine(e.Exception.Message);
         }
 
-        private static void Crawler_Downloaderror(object s, DownloadExceptionEventArgs e)
+        private static void Crawler_DownloadException(object s, DownloadExceptionEventArgs e)
         {//下载异常
             Console.WriteLine(e.Exception.Message);
         }

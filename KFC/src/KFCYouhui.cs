@@ -89,7 +89,7 @@ namespace KFC
                         var leftUrl = propertyBag.ResponseUri.GetLeftPart(UriPartial.Path);
                         // The bigimg value may be relative; it is resolved against the page URL
                         // with query and fragment removed.
-                        var bigimg = NCrawler.Extensions.UrlExtensions.NormalizeUrl(img.Attributes["bigimg"].Value, leftUrl);
+                        var bigimg = UrlExtensions.NormalizeUrl(img.Attributes["bigimg"].Value, leftUrl);
                         // The title rides along in the step's property bag so the depth 1 response
                         // can name its file.
                         crawler.AddStep(new Uri(bigimg), 1, null, new Dictionary<string, object>()

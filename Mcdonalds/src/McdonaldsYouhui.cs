@@ -83,12 +83,12 @@ namespace Mcdonalds
         #region Nested Types
         internal class MyPipelineStep : IPipelineStep
         {
-            McdonaldsYouhui kfc;
+            McdonaldsYouhui mcdonalds;
 
             public MyPipelineStep(McdonaldsYouhui market,string source)
             {
                 this.Source = source;
-                kfc = market;
+                mcdonalds = market;
 
             }
             #region IPipelineStep Members
@@ -100,7 +100,7 @@ namespace Mcdonalds
             {
                 // A response at depth 0 whose address equals Url is the coupon page itself; it
                 // yields nothing to save, so processing stops here.
-                if (propertyBag.Referrer.Depth == 0 && propertyBag.ResponseUri.AbsoluteUri == kfc.Url)//页面1
+                if (propertyBag.Referrer.Depth == 0 && propertyBag.ResponseUri.AbsoluteUri == mcdonalds.Url)//页面1
                 {
                     return;
                 }
@@ -110,10 +110,10 @@ namespace Mcdonalds
                 // other content types and deeper responses are ignored.
                 if ((propertyBag.Referrer.Depth == 1 && propertyBag.ContentType == "image/jpeg"))//图片4
                 {
-                    string path = PathEx.Combine(PreSavePath, kfc.Name);
+                    string path = PathEx.Combine(PreSavePath, mcdonalds.Name);
                     DownFile(propertyBag, path);
                     // ImageCount grows once per saved file, after DownFile returns.
-                    kfc.ImageCount++;
+                    mcdonalds.ImageCount++;
                 }
                 
             }
@@ -124,12 +124,12 @@ namespace Mcdonalds
 
         internal class MyCrawlerRules : CrawlerRulesService
         {
-            McdonaldsYouhui kfc;
+            McdonaldsYouhui mcdonalds;
 
             public MyCrawlerRules(Crawler crawler, IRobot robot, Uri baseUri, McdonaldsYouhui market)
                 : base(crawler, robot, baseUri)
             {
-                kfc = market;
+                mcdonalds = market;
             }
             public override bool IsAllowedUrl(Uri uri, CrawlStep referrer)
             {
@@ -148,7 +148,7 @@ namespace Mcdonalds
                 {
                     // A link whose file name already exists in the folder named after Name is
                     // refused, so images already on disk are not downloaded or counted again.
-                    if (!File.Exists(PathEx.Combine(PreSavePath, kfc.Name, Path.GetFileName(uri.AbsoluteUri))))//3
+                    if (!File.Exists(PathEx.Combine(PreSavePath, mcdonalds.Name, Path.GetFileName(uri.AbsoluteUri))))
                     {
                         return true;
                     }
