@@ -61,7 +61,7 @@ namespace Telrevo.SupemarketPaper
                     //Mono 没有实现这个设置
                 }
                 #endregion
-                NCrawler.NCrawlerModule.Setup();
+                NCrawlerModule.Setup();
 
                 Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
                 Application.ThreadException += Application_ThreadException;
@@ -90,9 +90,9 @@ namespace Telrevo.SupemarketPaper
 
         private static void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            if (e.ExceptionObject is Exception)
+            if (e.ExceptionObject is Exception ex)
             {
-                MessageBox.Show(string.Format("Application UnhandledException:{0};\n\r" + "堆栈信息:{1}", ((Exception)(e.ExceptionObject)).Message, ((Exception)(e.ExceptionObject)).StackTrace));
+                MessageBox.Show(string.Format("Application UnhandledException:{0};\n\r" + "堆栈信息:{1}", ex.Message, ex.StackTrace));
             }
             else
             {

@@ -1,4 +1,3 @@
-using System.Net.Mime;
 using Telrevo.SupemarketPaper.IPlugin;
 using System;
 using System.IO;
@@ -69,8 +68,7 @@ namespace Telrevo.SupemarketPaper
                             DefaultDllsUrl = results.Length > 1 ? results[1] : DefaultDllsUrl;
                             UpdateUrl = results.Length > 2 ? results[2] : UpdateUrl;
                           
-                            var temVersion = AboutBox.AssemblyVersion;
-                            if (version != temVersion)
+                            if (version != AboutBox.AssemblyVersion)
                             { //有更新
                                 crawler.AddStep(new Uri(DefaultDllsUrl), 1); //添加dlls地址
                                 return;
